@@ -9,7 +9,7 @@ using Prinerio.Storefront.Connector.Common;
 using Prinerio.Storefront.Connector.Common.Catalog;
 using Prinerio.Storefront.Connector.Common.Staging;
 using Prinerio.Storefront.Connector.Diagnostics;
-using Prinerio.Storefront.Connector.D365Retail91.Staging.Extensions;
+using Prinerio.Storefront.Connector.D3651707CU12.Staging.Extensions;
 using Prinerio.Storefront.Connector.Extensions;
 using Prinerio.Storefront.Retail.Ecommerce.Sdk.Core.Publishing;
 using Microsoft.Dynamics.Commerce.RetailProxy;

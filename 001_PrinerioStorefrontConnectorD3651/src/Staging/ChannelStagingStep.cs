@@ -7,7 +7,6 @@ namespace Prinerio.Storefront.Connector.D3651707CU12.Staging
     using Prinerio.Storefront.Connector.Diagnostics;
     using Prinerio.Storefront.Connector.Services;
     using Prinerio.Storefront.Connector.Settings;
-    using Prinerio.Storefront.Connector.Task;
     using Prinerio.Storefront.Retail.Ecommerce.Sdk.Core.Publishing;
 
     /// <summary>

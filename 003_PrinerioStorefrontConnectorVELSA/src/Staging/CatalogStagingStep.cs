@@ -1,7 +1,7 @@
 using Prinerio.Storefront.Connector.Common;
 using Prinerio.Storefront.Connector.Common.Settings;
 using Prinerio.Storefront.Connector.Common.Staging;
-using Prinerio.Storefront.Connector.VELSAZO.Configuration;
+using Prinerio.Storefront.Connector.D3651707CU12.Configuration;
 using Prinerio.Storefront.Connector.VELSAZO.Staging.Extenders;
 using Prinerio.Storefront.Connector.Diagnostics;
 using Prinerio.Storefront.Connector.Settings;
@@ -36,7 +36,7 @@ namespace Prinerio.Storefront.Connector.VELSAZO.Staging
         /// later changes to the injected sequences are not seen. The publisher is resolved for the
         /// channel's store id, which may differ from the store id of the import context.
         /// </summary>
-        public CatalogStagingStep(IStagingRepository stagingRepository, ISerializer serializer, IPublisherFactory publisherFactory, IChannelConfiguration channelConfiguration, IDatabaseStagingSettings databaseStagingSettings, IRetailServerConfiguration retailServerConfiguration, IEnumerable<IStagingProductExtender> stagingProductExtenders, IEnumerable<IStagingProductKitExtender> stagingProductKitExtenders, IEnumerable<IStagingCatalogMediaExtender> catalogMediaExtenders)
+        public CatalogStagingStep(IStagingRepository stagingRepository, ISerializer serializer, D3651707CU12.IPublisherFactory publisherFactory, IChannelConfiguration channelConfiguration, IDatabaseStagingSettings databaseStagingSettings, IRetailServerConfiguration retailServerConfiguration, IEnumerable<IStagingProductExtender> stagingProductExtenders, IEnumerable<IStagingProductKitExtender> stagingProductKitExtenders, IEnumerable<IStagingCatalogMediaExtender> catalogMediaExtenders)
         {
             if (publisherFactory == null)
             {

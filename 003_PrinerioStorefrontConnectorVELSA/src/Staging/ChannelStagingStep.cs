@@ -30,7 +30,7 @@ namespace Prinerio.Storefront.Connector.VELSAZO.Staging
         /// <summary>
         /// Every dependency must be non-null; the extender sequences may be empty but not null.
         /// </summary>
-        public ChannelStagingStep(IStagingRepository stagingRepository, Prinerio.Storefront.Connector.Common.ISerializer serializer, ILanguageInformation languageInformation, IPublisherFactory publisherFactory, IChannelConfiguration channelConfiguration, IDatabaseStagingSettings databaseStagingSettings, IEnumerable<IStagingStoreExtender> stagingStoreExtenders, IEnumerable<IStagingCategoryTreeExtender> stagingCategoryTreeExtenders, IEnumerable<IStagingChannelMediaExtender> stagingChannelMediaExtenders)
+        public ChannelStagingStep(IStagingRepository stagingRepository, Prinerio.Storefront.Connector.Common.ISerializer serializer, ILanguageInformation languageInformation, D3651707CU12.IPublisherFactory publisherFactory, IChannelConfiguration channelConfiguration, IDatabaseStagingSettings databaseStagingSettings, IEnumerable<IStagingStoreExtender> stagingStoreExtenders, IEnumerable<IStagingCategoryTreeExtender> stagingCategoryTreeExtenders, IEnumerable<IStagingChannelMediaExtender> stagingChannelMediaExtenders)
         {
             if (publisherFactory == null)
             {

@@ -28,7 +28,7 @@ namespace Prinerio.Storefront.Example
             {
                 var configuration = OpenConfiguration(args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "connector.config"));
                 var dataFile = args.Length > 1 ? args[1] : Path.Combine(AppContext.BaseDirectory, "channel-data.json");
-                var retailServerUri = new Uri(((ExtendedStorefrontConfigurationSection)configuration.GetSection("storefront")).RetailServerConfiguration.RetailServerUri);
+                var retailServerUri = new Uri(((ExtendedStorefrontConfigurationSection)configuration.GetSection(StorefrontConfigurationManager<StorefrontConfigurationSection>.SectionName)).RetailServerConfiguration.RetailServerUri);
 
                 // The stand-in is started only on this machine; for any other address the connector
                 // finds no retail server and the run ends with that error.

@@ -16,11 +16,7 @@ namespace Microsoft.IdentityModel.Clients.ActiveDirectory
             {
                 throw new ArgumentException("A client secret is required.", nameof(clientSecret));
             }
-
-            ClientId = clientId;
         }
-
-        public string ClientId { get; }
     }
 
     public class AuthenticationResult
@@ -37,10 +33,7 @@ namespace Microsoft.IdentityModel.Clients.ActiveDirectory
     {
         public AuthenticationContext(string authority, bool validateAuthority)
         {
-            Authority = authority;
         }
-
-        public string Authority { get; }
 
         public AuthenticationResult AcquireToken(string resource, ClientCredential clientCredential)
         {

@@ -83,8 +83,7 @@ namespace Prinerio.Storefront.Example
             RunStep<Connector.D3651707CU12.Staging.CatalogStagingStep>(container, storeId, "001");
             RunStep<Connector.VELSAZO.Staging.ChannelStagingStep>(container, storeId, "003");
             RunStep<Connector.VELSAZO.Staging.CatalogStagingStep>(container, storeId, "003");
-
-            PublishCatalogWith002(container, stagingRepository, storeId, "002");
+            RunStep<Connector.D365Retail91.Staging.CatalogStagingStep>(container, storeId, "002");
 
             var listings = stagingRepository.Documents
                 .Where(d => d.Group == "001" && d.Type == StagingType.Product)
@@ -102,20 +101,6 @@ namespace Prinerio.Storefront.Example
         {
             var profilingItem = new RuntimeProfilingItem($"{group} {typeof(TStep).Name}", 0, Console.Out);
             container.GetInstance<TStep>().Execute(new ImportContext { StoreId = storeId, Group = group, CurrentSet = 1 }, profilingItem);
-            profilingItem.WriteReport();
-        }
-
-        /// <summary>
-        /// Stages the catalogue with 002's publisher, through the store's publisher from the container.
-        /// </summary>
-        public static void PublishCatalogWith002(IContainer container, IStagingRepository stagingRepository, string storeId, string group)
-        {
-            var publisher = container.GetInstance<IPublisherFactory>().GetPublisher(storeId);
-            var profilingItem = new RuntimeProfilingItem($"{group} CatalogStagingPublisher", 0, Console.Out);
-            var catalogPublisher = new Connector.D365Retail91.Staging.CatalogStagingPublisher(
-                stagingRepository, container.GetInstance<ISerializer>(), container.GetInstance<ILanguageInformation>().Languages,
-                storeId, group, 1, publisher, profilingItem);
-            publisher.PublishCatalog(catalogPublisher).Wait();
             profilingItem.WriteReport();
         }
     }

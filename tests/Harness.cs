@@ -58,7 +58,7 @@ namespace Prinerio.Storefront.Connector.Tests
         public void Run<TStep>(string group = "g") where TStep : IImportStep => Program.RunStep<TStep>(Container, "S1", group);
 
         /// <summary>
-        /// Stages the catalogue with the part named: 001's or 003's catalog staging step, or 002's publisher.
+        /// Stages the catalogue with the catalog staging step of the part named.
         /// </summary>
         public void RunCatalog(string part)
         {
@@ -68,7 +68,7 @@ namespace Prinerio.Storefront.Connector.Tests
                     Run<D3651707CU12.Staging.CatalogStagingStep>(part);
                     break;
                 case "002":
-                    Program.PublishCatalogWith002(Container, Recorder, "S1", part);
+                    Run<D365Retail91.Staging.CatalogStagingStep>(part);
                     break;
                 default:
                     Run<VELSAZO.Staging.CatalogStagingStep>(part);

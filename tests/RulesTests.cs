@@ -26,6 +26,17 @@ namespace Prinerio.Storefront.Connector.Tests
         }
 
         [Theory]
+        [MemberData(nameof(CatalogParts))]
+        public void KitWithAKitDefinitionButNoVariantInformationStagesTheKitAndItsMedia(string part)
+        {
+            using var harness = new Harness(Harness.Unit("{recordId:2,isKit:true,image:{items:[{url:'img/kit.jpg'}]},compositionInformation:{kitDefinition:{kitLineDefinitions:[{substituteProductIds:[5]}]}}}"));
+
+            harness.RunCatalog(part);
+
+            Assert.Equal(new[] { "pk_2", "m_2" }, harness.Documents(part).Select(d => d.Id));
+        }
+
+        [Theory]
         [InlineData("001", "{catalogId:7}")]
         [InlineData("001", "{productId:901}")]
         [InlineData("002", "{catalogId:7}")]
@@ -62,6 +73,28 @@ namespace Prinerio.Storefront.Connector.Tests
             harness.RunCatalog(part);
 
             Assert.Equal("first", (string)harness.Doc("m_1", part)["Media"].Single()["AltText"]);
+        }
+
+        [Theory]
+        [MemberData(nameof(CatalogParts))]
+        public void ProductAndVariantImagesWithoutItemsStageEmptyMediaDocuments(string part)
+        {
+            using var harness = new Harness(Harness.Unit("{recordId:1,image:{items:null},compositionInformation:{variantInformation:{variants:[{distinctProductVariantId:2,images:[{items:null}]}]}}}"));
+
+            harness.RunCatalog(part);
+
+            Assert.Equal(new[] { 0, 0 }, new[] { "m_1", "m_2" }.Select(id => harness.Doc(id, part)["Media"].Count()));
+        }
+
+        [Theory]
+        [MemberData(nameof(ChannelParts))]
+        public void CategoryWithoutImagesStagesAnEmptyMediaDocument(string part)
+        {
+            using var harness = new Harness("{categories:[{recordId:1,images:null}]}");
+
+            harness.RunChannel(part);
+
+            Assert.Empty(harness.Doc("m_1", part)["Media"]);
         }
 
         [Theory]

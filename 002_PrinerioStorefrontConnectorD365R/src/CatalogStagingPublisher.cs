@@ -144,13 +144,14 @@ namespace Prinerio.Storefront.Connector.D365Retail91.Staging
                 StageMedia(product.RecordId, product.Image.Items, mediaType);
             }
 
-            // One media document is staged per image set of each variant; a variant with several
-            // image sets gets several saves under the same id, and the last one saved wins.
+            // One media document is staged per variant; a variant with several image sets gets
+            // the images of all its sets in that document.
             foreach (var variationMediaLocations in GetVariants(product)
                 .Where(variation => variation.Images != null)
                 .SelectMany(variation => variation.Images, (variation, locations) => new { variation, locations })
                 .Where(x => x.locations != null)
-                .Select(x => new { variationId = x.variation.DistinctProductVariantId, x.locations.Items }))
+                .GroupBy(x => x.variation.DistinctProductVariantId, x => x.locations.Items)
+                .Select(x => new { variationId = x.Key, Items = x.SelectMany(items => items.OrEmpty()) }))
             {
                 // Variants reaching here always have an id, because GetVariants throws otherwise,
                 // so the zero fallback does not apply in practice.
@@ -326,9 +327,9 @@ namespace Prinerio.Storefront.Connector.D365Retail91.Staging
 
         private static IEnumerable<ProductVariant> GetVariants(Product product)
         {
-            // A product without composition information is treated as having no variants, so it is
-            // staged with empty variations and no variant listings instead of failing.
-            if (product.CompositionInformation == null)
+            // A product without composition or variant information is treated as having no variants,
+            // so it is staged with empty variations and no variant listings instead of failing.
+            if (product.CompositionInformation?.VariantInformation == null)
             {
                 return Enumerable.Empty<ProductVariant>();
             }

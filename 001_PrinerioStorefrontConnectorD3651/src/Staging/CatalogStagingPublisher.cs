@@ -148,13 +148,14 @@ namespace Prinerio.Storefront.Connector.D3651707CU12.Staging
             }
 
 
-            // Variant media is collected per image set, so a variant with several image sets
-            // writes one document per set, all keyed "m_" plus the same variant id.
+            // The image sets of each variant are joined, so a variant with several image sets
+            // writes one document with all their images, keyed "m_" plus the variant id.
             var variationMediaLocations = this.GetVariants(product)
                                               .Where(variation => variation.Images != null)
                                               .SelectMany(variation => variation.Images, (variation, locations) => new { variation, locations })
                                               .Where(k => k.locations != null)
-                                              .Select(k => new { Id = k.variation.DistinctProductVariantId, Locations = k.locations.Items });
+                                              .GroupBy(k => k.variation.DistinctProductVariantId, k => k.locations.Items)
+                                              .Select(k => new { Id = k.Key, Locations = k.SelectMany(items => items.OrEmpty()) });
 
             foreach (var variationMediaLocation in variationMediaLocations)
             {
@@ -323,17 +324,15 @@ namespace Prinerio.Storefront.Connector.D3651707CU12.Staging
 
         private IEnumerable<ProductVariant> GetVariants(Product product)
         {
-            // A product without composition information simply has no variants; callers rely on an
-            // empty sequence, never null.
-            if (product.CompositionInformation == null)
+            // A product without composition or variant information simply has no variants; callers
+            // rely on an empty sequence, never null.
+            if (product.CompositionInformation?.VariantInformation == null)
             {
                 return Enumerable.Empty<ProductVariant>();
             }
 
             // One variant without a DistinctProductVariantId fails the whole product with
-            // InvalidDataException, so no product, kit or media document is written for it. Note
-            // that a product with CompositionInformation but no VariantInformation would throw
-            // here rather than yield no variants.
+            // InvalidDataException, so no product, kit or media document is written for it.
             var anyProductVariantId = product.CompositionInformation.VariantInformation.Variants.Any(productVariant => productVariant.DistinctProductVariantId == null);
             if (anyProductVariantId)
             {

@@ -174,7 +174,8 @@ namespace Prinerio.Storefront.Connector.VELSAZO.Staging
                 .Where(variation => variation.Images != null)
                 .SelectMany(variation => variation.Images, (variation, locations) => new { variation, locations })
                 .Where(x => x.locations != null)
-                .Select(x => new { x.variation.DistinctProductVariantId, Locations = x.locations.Items })
+                .GroupBy(x => x.variation.DistinctProductVariantId, x => x.locations.Items)
+                .Select(x => new { DistinctProductVariantId = x.Key, Locations = x.SelectMany(items => items.OrEmpty()) })
                 .Select(x => CreateMediaStagingDocument(x.DistinctProductVariantId.GetValueOrDefault(), x.Locations, StagingType.VariationMedia));
         }
 
@@ -206,7 +207,7 @@ namespace Prinerio.Storefront.Connector.VELSAZO.Staging
         {
             // The locations are materialized once so the extenders receive exactly the set the
             // media DTOs were built from.
-            var locationsArray = locations.ToArray();
+            var locationsArray = locations.OrEmpty().ToArray();
 
             // Duplicate URLs are removed ignoring case, and the first occurrence keeps its
             // AltText. For example, "A.jpg" and "a.jpg" give one MediaDto.
@@ -383,8 +384,8 @@ namespace Prinerio.Storefront.Connector.VELSAZO.Staging
 
         private static IEnumerable<ProductVariant> GetVariants(Product product)
         {
-            // A product without composition information is treated as having no variants.
-            if (product.CompositionInformation == null)
+            // A product without composition or variant information is treated as having no variants.
+            if (product.CompositionInformation?.VariantInformation == null)
                 return Enumerable.Empty<ProductVariant>();
 
             // Every variant is checked before any is returned, so one variant without an id makes

@@ -202,7 +202,7 @@ namespace Prinerio.Storefront.Connector.VELSAZO.Staging
 
         private StagingDocument GetStageMedia(long recordId, IEnumerable<global::Microsoft.Dynamics.Commerce.RetailProxy.MediaLocation> locations, StagingType stagingType)
         {
-            global::Microsoft.Dynamics.Commerce.RetailProxy.MediaLocation[] axMediaLocations = locations.ToArray();
+            global::Microsoft.Dynamics.Commerce.RetailProxy.MediaLocation[] axMediaLocations = locations.OrEmpty().ToArray();
 
             MediaDto[] mediaDtos = axMediaLocations
                 .OrEmpty()

@@ -4,6 +4,7 @@ namespace Prinerio.Storefront.Connector.VELSAZO.Staging
     using System.Collections.Generic;
     using System.Linq;
 
+    using Prinerio.Storefront.Connector.Common;
     using Prinerio.Storefront.Connector.Common.Settings;
     using Prinerio.Storefront.Connector.Common.Staging;
     using Prinerio.Storefront.Connector.VELSAZO.Staging.Extenders;
@@ -19,18 +20,18 @@ namespace Prinerio.Storefront.Connector.VELSAZO.Staging
     public class ChannelStagingStep : IImportStep
     {
         private readonly IStagingRepository _stagingRepository;
-        private readonly Prinerio.Storefront.Connector.Common.ISerializer _serializer;
+        private readonly ISerializer _serializer;
         private readonly ILanguageInformation _languageInformation;
         private readonly IDatabaseStagingSettings _databaseStagingSettings;
         private readonly IReadOnlyCollection<IStagingStoreExtender> _stagingStoreExtenders;
-        private readonly IReadOnlyCollection<IStagingCategoryTreeExtender> _stagingCategoryNodeExtenders;
+        private readonly IReadOnlyCollection<IStagingCategoryTreeExtender> _stagingCategoryTreeExtenders;
         private readonly IReadOnlyCollection<IStagingChannelMediaExtender> _stagingChannelMediaExtenders;
         private readonly Publisher _publisher;
 
         /// <summary>
         /// Every dependency must be non-null; the extender sequences may be empty but not null.
         /// </summary>
-        public ChannelStagingStep(IStagingRepository stagingRepository, Prinerio.Storefront.Connector.Common.ISerializer serializer, ILanguageInformation languageInformation, D3651707CU12.IPublisherFactory publisherFactory, IChannelConfiguration channelConfiguration, IDatabaseStagingSettings databaseStagingSettings, IEnumerable<IStagingStoreExtender> stagingStoreExtenders, IEnumerable<IStagingCategoryTreeExtender> stagingCategoryTreeExtenders, IEnumerable<IStagingChannelMediaExtender> stagingChannelMediaExtenders)
+        public ChannelStagingStep(IStagingRepository stagingRepository, ISerializer serializer, ILanguageInformation languageInformation, D3651707CU12.IPublisherFactory publisherFactory, IChannelConfiguration channelConfiguration, IDatabaseStagingSettings databaseStagingSettings, IEnumerable<IStagingStoreExtender> stagingStoreExtenders, IEnumerable<IStagingCategoryTreeExtender> stagingCategoryTreeExtenders, IEnumerable<IStagingChannelMediaExtender> stagingChannelMediaExtenders)
         {
             if (publisherFactory == null)
             {
@@ -48,9 +49,9 @@ namespace Prinerio.Storefront.Connector.VELSAZO.Staging
             this._databaseStagingSettings = databaseStagingSettings ?? throw new ArgumentNullException(nameof(databaseStagingSettings));
             // ToArray copies each extender sequence once, so later changes to the source
             // enumerable are not seen and it is not enumerated again per run.
-            this._stagingStoreExtenders = (stagingStoreExtenders != null ? stagingStoreExtenders.ToArray() : (IStagingStoreExtender[])null) ?? throw new ArgumentNullException(nameof(stagingStoreExtenders));
-            this._stagingCategoryNodeExtenders = (stagingCategoryTreeExtenders != null ? stagingCategoryTreeExtenders.ToArray() : (IStagingCategoryTreeExtender[])null) ?? throw new ArgumentNullException("stagingCategoryTreeExtenders");
-            this._stagingChannelMediaExtenders = (stagingChannelMediaExtenders != null ? stagingChannelMediaExtenders.ToArray() : (IStagingChannelMediaExtender[])null) ?? throw new ArgumentNullException("stagingChannelMediaExtenders");
+            this._stagingStoreExtenders = stagingStoreExtenders?.ToArray() ?? throw new ArgumentNullException(nameof(stagingStoreExtenders));
+            this._stagingCategoryTreeExtenders = stagingCategoryTreeExtenders?.ToArray() ?? throw new ArgumentNullException(nameof(stagingCategoryTreeExtenders));
+            this._stagingChannelMediaExtenders = stagingChannelMediaExtenders?.ToArray() ?? throw new ArgumentNullException(nameof(stagingChannelMediaExtenders));
 
             // The publisher is bound to the store id from channel configuration at construction,
             // while Execute stages under context.StoreId; the two are not checked against each
@@ -66,7 +67,7 @@ namespace Prinerio.Storefront.Connector.VELSAZO.Staging
         /// </summary>
         public void Execute(ImportContext context, IRuntimeProfilingItem profilingItem)
         {
-            var channelPublisher = new ChannelStagingPublisher(_stagingRepository, _serializer, _languageInformation.Languages, context.StoreId, context.Group, context.CurrentSet, profilingItem, this._databaseStagingSettings, this._stagingStoreExtenders, this._stagingCategoryNodeExtenders, this._stagingChannelMediaExtenders);
+            var channelPublisher = new ChannelStagingPublisher(_stagingRepository, _serializer, _languageInformation.Languages, context.StoreId, context.Group, context.CurrentSet, profilingItem, this._databaseStagingSettings, this._stagingStoreExtenders, this._stagingCategoryTreeExtenders, this._stagingChannelMediaExtenders);
             // Task.Run moves the async publish off the caller's synchronization context before
             // Wait, so the blocking wait cannot deadlock on it; failures surface wrapped in an
             // AggregateException.

@@ -86,7 +86,7 @@ namespace Prinerio.Storefront.Connector.VELSAZO.Staging
             // The first language returned here becomes the default language for every untranslated
             // property value downstream, so the order of this list matters; an empty list makes
             // the channel publisher constructor throw.
-            return configurationTask.Result.Languages.Select((ChannelLanguage language) => language.LanguageId).ToArray();
+            return configurationTask.Result.Languages.Select(language => language.LanguageId).ToArray();
         }
 
         private RetailServerContext CreateContext(string operatingUnitNumber)

@@ -12,7 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using System.Runtime.CompilerServices;
 
 namespace Prinerio.Storefront.Connector.VELSAZO.Staging
 {
@@ -30,7 +29,7 @@ namespace Prinerio.Storefront.Connector.VELSAZO.Staging
         private readonly IReadOnlyCollection<IStagingChannelMediaExtender> _stagingChannelMediaExtenders;
         private readonly string _defaultLanguage;
 
-        public ChannelStagingPublisher(IStagingRepository stagingRepository, ISerializer serializer, IReadOnlyCollection<string> languages, string storeId, string @group, int currentSet, IRuntimeProfilingItem profilingItem, IDatabaseStagingSettings databaseStagingSettings, IReadOnlyCollection<IStagingStoreExtender> stagingStoreExtenders, IReadOnlyCollection<IStagingCategoryTreeExtender> stagingCategoryTreeExtenders, IReadOnlyCollection<IStagingChannelMediaExtender> stagingChannelMediaExtenders)
+        public ChannelStagingPublisher(IStagingRepository stagingRepository, ISerializer serializer, IReadOnlyCollection<string> languages, string storeId, string group, int currentSet, IRuntimeProfilingItem profilingItem, IDatabaseStagingSettings databaseStagingSettings, IReadOnlyCollection<IStagingStoreExtender> stagingStoreExtenders, IReadOnlyCollection<IStagingCategoryTreeExtender> stagingCategoryTreeExtenders, IReadOnlyCollection<IStagingChannelMediaExtender> stagingChannelMediaExtenders)
         {
             _stagingRepository = stagingRepository ?? throw new ArgumentNullException(nameof(stagingRepository));
             _serializer = serializer ?? throw new ArgumentNullException(nameof(serializer));
@@ -67,7 +66,7 @@ namespace Prinerio.Storefront.Connector.VELSAZO.Staging
             return storeDto;
         }
 
-        public ICategoryTreeDto CategoryExtender(ICategoryTreeDto categoryTreeDto, IReadOnlyCollection<global::Microsoft.Dynamics.Commerce.RetailProxy.Category> categories, IDictionary<long, IEnumerable<AttributeCategory>> attributesByCategory)
+        public ICategoryTreeDto CategoryExtender(ICategoryTreeDto categoryTreeDto, IReadOnlyCollection<Category> categories, IDictionary<long, IEnumerable<AttributeCategory>> attributesByCategory)
         {
             foreach (IStagingCategoryTreeExtender extender in _stagingCategoryTreeExtenders)
             {
@@ -77,7 +76,7 @@ namespace Prinerio.Storefront.Connector.VELSAZO.Staging
             return categoryTreeDto;
         }
 
-        public IEntryMediaDto MediaExtender(IEntryMediaDto mediaDto, IReadOnlyCollection<global::Microsoft.Dynamics.Commerce.RetailProxy.MediaLocation> mediaLocations)
+        public IEntryMediaDto MediaExtender(IEntryMediaDto mediaDto, IReadOnlyCollection<MediaLocation> mediaLocations)
         {
             foreach (IStagingChannelMediaExtender extender in _stagingChannelMediaExtenders)
             {
@@ -96,7 +95,7 @@ namespace Prinerio.Storefront.Connector.VELSAZO.Staging
 
             // Categories are materialized once, because they are enumerated three times below for
             // store-independent counts, the tree and the media.
-            global::Microsoft.Dynamics.Commerce.RetailProxy.Category[] axCategories = parameters.Categories.ToArray();
+            Category[] axCategories = parameters.Categories.ToArray();
 
             _profilingItem.CreateSubItem("Staging store", 0).Monitor(() =>
             {
@@ -112,7 +111,7 @@ namespace Prinerio.Storefront.Connector.VELSAZO.Staging
             {
                 // All categories go into a single flat document; the hierarchy is expressed only
                 // through each node's parent record id.
-                CategoryTreeDto categoryTree = new CategoryTreeDto(axCategories.Select((global::Microsoft.Dynamics.Commerce.RetailProxy.Category category) => CreateCategoryDto(category, parameters.CategoriesAttributes)).ToArray());
+                CategoryTreeDto categoryTree = new CategoryTreeDto(axCategories.Select(category => CreateCategoryDto(category, parameters.CategoriesAttributes)).ToArray());
                 ICategoryTreeDto extendedCategoryTreeDto = CategoryExtender(categoryTree, axCategories, parameters.CategoriesAttributes);
                 var categoriesDoc = new StagingDocument("categories", _serializer.Serialize(extendedCategoryTreeDto), StagingType.Categories, _storeId, _group, _currentSet);
                 _stagingRepository.Save(categoriesDoc);
@@ -122,7 +121,7 @@ namespace Prinerio.Storefront.Connector.VELSAZO.Staging
             IEnumerable<IReadOnlyCollection<StagingDocument>> categoryMediaChunks = null;
             categoryMediaProfilingItem.Monitor(() =>
             {
-                IEnumerable<StagingDocument> categoryMedia = axCategories.Select((global::Microsoft.Dynamics.Commerce.RetailProxy.Category x) => GetStageMedia(x.RecordId, x.Images, StagingType.CategoryMedia));
+                IEnumerable<StagingDocument> categoryMedia = axCategories.Select(x => GetStageMedia(x.RecordId, x.Images, StagingType.CategoryMedia));
 
                 // Each category yields exactly one media document, so with 250 categories and a
                 // chunk size of 100 this gives writes of 100, 100 and 50 documents.
@@ -141,7 +140,7 @@ namespace Prinerio.Storefront.Connector.VELSAZO.Staging
             }
         }
 
-        private CategoryNodeDto CreateCategoryDto(global::Microsoft.Dynamics.Commerce.RetailProxy.Category category, Dictionary<long, IEnumerable<AttributeCategory>> attributesByCategory)
+        private CategoryNodeDto CreateCategoryDto(Category category, Dictionary<long, IEnumerable<AttributeCategory>> attributesByCategory)
         {
             // Categories with no attribute entry get an empty attribute list rather than null.
             IEnumerable<AttributeCategory> attributes = attributesByCategory.GetValueOrDefault(category.RecordId) ?? Enumerable.Empty<AttributeCategory>();
@@ -200,9 +199,9 @@ namespace Prinerio.Storefront.Connector.VELSAZO.Staging
             };
         }
 
-        private StagingDocument GetStageMedia(long recordId, IEnumerable<global::Microsoft.Dynamics.Commerce.RetailProxy.MediaLocation> locations, StagingType stagingType)
+        private StagingDocument GetStageMedia(long recordId, IEnumerable<MediaLocation> locations, StagingType stagingType)
         {
-            global::Microsoft.Dynamics.Commerce.RetailProxy.MediaLocation[] axMediaLocations = locations.OrEmpty().ToArray();
+            MediaLocation[] axMediaLocations = locations.OrEmpty().ToArray();
 
             MediaDto[] mediaDtos = axMediaLocations
                 .OrEmpty()
@@ -222,7 +221,7 @@ namespace Prinerio.Storefront.Connector.VELSAZO.Staging
             return new StagingDocument($"m_{recordId}", _serializer.Serialize(extendedEntryMediaDto), stagingType, _storeId, _group, _currentSet);
         }
 
-        private static MediaDto CreateMediaDto(global::Microsoft.Dynamics.Commerce.RetailProxy.MediaLocation media)
+        private static MediaDto CreateMediaDto(MediaLocation media)
         {
             return new MediaDto
             {

@@ -79,10 +79,10 @@ namespace Prinerio.Storefront.Connector.VELSAZO.Staging
             return productKitDto;
         }
 
-        public IEntryMediaDto MediaExtender(IEntryMediaDto entryMediaDto, IReadOnlyCollection<RichMediaLocationsRichMediaLocation> richMediaLocationsRichMediaLocation)
+        public IEntryMediaDto MediaExtender(IEntryMediaDto entryMediaDto, IReadOnlyCollection<RichMediaLocationsRichMediaLocation> richMediaLocations)
         {
             foreach (var extender in _stagingCatalogMediaExtenders)
-                entryMediaDto = extender.Extend(entryMediaDto, richMediaLocationsRichMediaLocation);
+                entryMediaDto = extender.Extend(entryMediaDto, richMediaLocations);
             return entryMediaDto;
         }
 

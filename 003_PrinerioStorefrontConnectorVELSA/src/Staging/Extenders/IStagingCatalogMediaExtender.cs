@@ -12,6 +12,6 @@ namespace Prinerio.Storefront.Connector.VELSAZO.Staging.Extenders
         /// <summary>
         /// Returns the entry to stage, which may be the same instance or a replacement.
         /// </summary>
-        IEntryMediaDto Extend(IEntryMediaDto productDto, IReadOnlyCollection<RichMediaLocationsRichMediaLocation> richMediaLocationsRichMediaLocation);
+        IEntryMediaDto Extend(IEntryMediaDto entryMediaDto, IReadOnlyCollection<RichMediaLocationsRichMediaLocation> richMediaLocations);
     }
 }

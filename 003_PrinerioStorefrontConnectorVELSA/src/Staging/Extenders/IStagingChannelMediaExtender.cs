@@ -12,6 +12,6 @@ namespace Prinerio.Storefront.Connector.VELSAZO.Staging.Extenders
         /// <summary>
         /// Returns the entry to stage, possibly a replacement.
         /// </summary>
-        IEntryMediaDto Extend(IEntryMediaDto productDto, IReadOnlyCollection<MediaLocation> mediaLocations);
+        IEntryMediaDto Extend(IEntryMediaDto entryMediaDto, IReadOnlyCollection<MediaLocation> mediaLocations);
     }
 }

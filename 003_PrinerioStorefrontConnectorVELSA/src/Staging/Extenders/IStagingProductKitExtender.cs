@@ -11,6 +11,6 @@ namespace Prinerio.Storefront.Connector.VELSAZO.Staging.Extenders
         /// <summary>
         /// Returns the kit data to stage.
         /// </summary>
-        IProductKitDto Extend(IProductKitDto productDto, Product product);
+        IProductKitDto Extend(IProductKitDto productKitDto, Product product);
     }
 }

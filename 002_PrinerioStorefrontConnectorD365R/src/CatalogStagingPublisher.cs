@@ -231,9 +231,9 @@ namespace Prinerio.Storefront.Connector.D365Retail91.Staging
 
         private PropertyDto CreatePropertyDto(CommerceProperty property)
         {
-            var valueType = GetValueAndProperty(property.Value);
+            var valueAndType = GetValueAndPropertyType(property.Value);
 
-            return valueType == null ? null : CreatePropertyDto(property.Key, valueType.Item2, valueType.Item1);
+            return valueAndType == null ? null : CreatePropertyDto(property.Key, valueAndType.Item2, valueAndType.Item1);
         }
 
         private ProductDto CreateProductDto(Product product, long catalogId)
@@ -287,11 +287,11 @@ namespace Prinerio.Storefront.Connector.D365Retail91.Staging
 
         private List<ProductKitGroup> GetKitLines(Product productKit)
         {
-            ProductCompositionInformation productKitKit = productKit.CompositionInformation;
+            ProductCompositionInformation compositionInformation = productKit.CompositionInformation;
 
             // A kit with no kit definition or no kit lines gets an empty group list instead of
             // null.
-            if (productKitKit?.KitDefinition?.KitLineDefinitions == null || !productKitKit.KitDefinition.KitLineDefinitions.Any())
+            if (compositionInformation?.KitDefinition?.KitLineDefinitions == null || !compositionInformation.KitDefinition.KitLineDefinitions.Any())
             {
                 return new List<ProductKitGroup>();
             }
@@ -299,16 +299,16 @@ namespace Prinerio.Storefront.Connector.D365Retail91.Staging
             List<ProductKitGroup> kitGroups = new List<ProductKitGroup>();
             // Kit lines have no names of their own, so groups are named by their position starting
             // at "0"; for example, three kit lines become groups "0", "1" and "2".
-            int kitLinenumber = 0;
-            foreach (KitLineDefinition kitLine in productKitKit.KitDefinition.KitLineDefinitions)
+            int kitLineNumber = 0;
+            foreach (KitLineDefinition kitLine in compositionInformation.KitDefinition.KitLineDefinitions)
             {
                 ProductKitGroup productKitGroup = new ProductKitGroup
                     {
-                        GroupName = kitLinenumber.ToString(),
+                        GroupName = kitLineNumber.ToString(),
                         RecordIds = kitLine.SubstituteProductIds.Select(x => x.ToString()).ToList()
                     };
                 kitGroups.Add(productKitGroup);
-                kitLinenumber++;
+                kitLineNumber++;
             }
 
             return kitGroups;
@@ -395,7 +395,7 @@ namespace Prinerio.Storefront.Connector.D365Retail91.Staging
         /// The first non-empty value type wins in this order: string, boolean, decimal, integer,
         /// long, byte, date. A value with none set returns null.
         /// </summary>
-        private static Tuple<object, PropertyType> GetValueAndProperty(CommercePropertyValue propertyValue)
+        private static Tuple<object, PropertyType> GetValueAndPropertyType(CommercePropertyValue propertyValue)
         {
             if (propertyValue.StringValue != null)
             {

@@ -13,8 +13,8 @@ namespace Prinerio.Storefront.Connector.D3651707CU12.Staging
     using AxCategory = Microsoft.Dynamics.Commerce.RetailProxy.Category;
     using AxAttributeCategory = Microsoft.Dynamics.Commerce.RetailProxy.AttributeCategory;
     using AxAttributeProduct = Microsoft.Dynamics.Commerce.RetailProxy.AttributeProduct;
-    using AxCommerceCharacteristic = Microsoft.Dynamics.Commerce.RetailProxy.CommerceProperty;
-    using AxCommerceCharacteristicValue = Microsoft.Dynamics.Commerce.RetailProxy.CommercePropertyValue;
+    using AxCommerceProperty = Microsoft.Dynamics.Commerce.RetailProxy.CommerceProperty;
+    using AxCommercePropertyValue = Microsoft.Dynamics.Commerce.RetailProxy.CommercePropertyValue;
     using AxMediaLocation = Microsoft.Dynamics.Commerce.RetailProxy.MediaLocation;
     using AxTextValueTranslation = Microsoft.Dynamics.Commerce.RetailProxy.TextValueTranslation;
     using IEnumerableExtensions = Microsoft.Dynamics.Commerce.Runtime.IEnumerableExtensions;
@@ -158,7 +158,7 @@ namespace Prinerio.Storefront.Connector.D3651707CU12.Staging
         {
             Name = null,
             RecordId = this._storeId,
-            Properties = new System.Collections.ObjectModel.Collection<Common.Catalog.IPropertyDto>(),
+            Properties = new Collection<Common.Catalog.IPropertyDto>(),
         };
 
         /// <summary>
@@ -190,7 +190,7 @@ namespace Prinerio.Storefront.Connector.D3651707CU12.Staging
         /// Extension property values are stored only under the default language, since they carry
         /// no translations.
         /// </summary>
-        private Common.Catalog.PropertyDto CreatePropertyDto(AxCommerceCharacteristic property)
+        private Common.Catalog.PropertyDto CreatePropertyDto(AxCommerceProperty property)
         {
             var value = new Common.Catalog.LocalizedValue();
             value.Add(ParsePropertyValue(property.Value), this._defaultLanguage);
@@ -203,7 +203,7 @@ namespace Prinerio.Storefront.Connector.D3651707CU12.Staging
             };
         }
 
-        private Common.Catalog.PropertyDto CreatePropertyDto(Microsoft.Dynamics.Commerce.RetailProxy.AttributeCategory property)
+        private Common.Catalog.PropertyDto CreatePropertyDto(AxAttributeCategory property)
         {
             var value = new Common.Catalog.LocalizedValue();
             value.Add(ParsePropertyValue(property.Value), this._defaultLanguage);
@@ -219,7 +219,7 @@ namespace Prinerio.Storefront.Connector.D3651707CU12.Staging
         /// Checks run in a fixed order and the first non-null typed field wins; this order must
         /// match ParsePropertyType so value and type agree.
         /// </summary>
-        private static object ParsePropertyValue(AxCommerceCharacteristicValue value)
+        private static object ParsePropertyValue(AxCommercePropertyValue value)
         {
             if (value.BooleanValue != null)
             {
@@ -261,7 +261,7 @@ namespace Prinerio.Storefront.Connector.D3651707CU12.Staging
             return value;
         }
 
-        private static Common.Catalog.PropertyType ParsePropertyType(AxCommerceCharacteristicValue value)
+        private static Common.Catalog.PropertyType ParsePropertyType(AxCommercePropertyValue value)
         {
             if (value.BooleanValue != null)
             {

@@ -333,8 +333,8 @@ namespace Prinerio.Storefront.Connector.D3651707CU12.Staging
 
             // One variant without a DistinctProductVariantId fails the whole product with
             // InvalidDataException, so no product, kit or media document is written for it.
-            var anyProductVariantId = product.CompositionInformation.VariantInformation.Variants.Any(productVariant => productVariant.DistinctProductVariantId == null);
-            if (anyProductVariantId)
+            var anyVariantWithoutId = product.CompositionInformation.VariantInformation.Variants.Any(productVariant => productVariant.DistinctProductVariantId == null);
+            if (anyVariantWithoutId)
             {
                 throw new InvalidDataException($"Product {product.RecordId} ({product.ItemId}) has a variation without a DistinctProductVariantId");
             }

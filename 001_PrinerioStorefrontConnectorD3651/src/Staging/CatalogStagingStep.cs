@@ -10,7 +10,7 @@ namespace Prinerio.Storefront.Connector.D3651707CU12.Staging
     using Prinerio.Storefront.Connector.Settings;
     using Prinerio.Storefront.Retail.Ecommerce.Sdk.Core.Publishing;
     using AuthenticationContext = Microsoft.IdentityModel.Clients.ActiveDirectory.AuthenticationContext;
-    using DAXAuthenticationContext = Microsoft.Dynamics.Commerce.RetailProxy.Authentication.ClientCredentialsToken;
+    using ClientCredentialsToken = Microsoft.Dynamics.Commerce.RetailProxy.Authentication.ClientCredentialsToken;
     using IOrgUnitManager = Microsoft.Dynamics.Commerce.RetailProxy.IOrgUnitManager;
     using ManagerFactory = Microsoft.Dynamics.Commerce.RetailProxy.ManagerFactory;
     using RetailServerContext = Microsoft.Dynamics.Commerce.RetailProxy.RetailServerContext;
@@ -116,7 +116,7 @@ namespace Prinerio.Storefront.Connector.D3651707CU12.Staging
             var result = authenticationContext.AcquireToken(
                     "https://commerce.dynamics.com",
                     new Microsoft.IdentityModel.Clients.ActiveDirectory.ClientCredential(this._retailServerConfiguration.ClientId, this._retailServerConfiguration.ClientSecret));
-            var credentials = new DAXAuthenticationContext(result.AccessToken);
+            var credentials = new ClientCredentialsToken(result.AccessToken);
             var uri = new Uri(this._retailServerConfiguration.RetailServerUri);
 
             return RetailServerContext.Create(uri, operatingUnitNumber, credentials);

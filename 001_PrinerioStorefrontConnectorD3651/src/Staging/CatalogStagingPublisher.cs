@@ -410,13 +410,11 @@ namespace Prinerio.Storefront.Connector.D3651707CU12.Staging
 
         private MediaDto CreateMediaDto(RichMediaLocationsRichMediaLocation media)
         {
-            var mediaDto = new MediaDto
+            return new MediaDto
             {
                 AltText = media.AltText,
                 Url = Uri.UnescapeDataString(media.Url)
             };
-
-            return mediaDto;
         }
 
         private static long GetValidCategoryId(Product product)

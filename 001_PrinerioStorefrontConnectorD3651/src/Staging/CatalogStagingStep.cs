@@ -98,8 +98,7 @@ namespace Prinerio.Storefront.Connector.D3651707CU12.Staging
 
             orgUnitConfiguration.Wait();
 
-            var languages = orgUnitConfiguration.Result.Languages.Select(language => language.LanguageId).ToArray();
-            return languages;
+            return orgUnitConfiguration.Result.Languages.Select(language => language.LanguageId).ToArray();
         }
 
         /// <summary>

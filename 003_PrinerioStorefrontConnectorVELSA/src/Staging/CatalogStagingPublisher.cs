@@ -277,7 +277,7 @@ namespace Prinerio.Storefront.Connector.VELSAZO.Staging
         {
             var productName = productKit.ProductName;
 
-            var productKitDto = new ProductKitDto
+            return new ProductKitDto
             {
                 RecordId = productKit.RecordId.ToString(),
 
@@ -293,8 +293,6 @@ namespace Prinerio.Storefront.Connector.VELSAZO.Staging
                 ProductKitToVariationMap = productKit.ExtractVariantMap(),
                 CatalogId = catalogId.ToString()
             };
-
-            return productKitDto;
         }
 
         private List<ProductKitGroup> GetKitLines(Product productKit)
@@ -349,7 +347,7 @@ namespace Prinerio.Storefront.Connector.VELSAZO.Staging
                 serializedListings.Add(language, _serializer.Serialize(variantListings));
             }
 
-            var productDto = new ProductDto
+            return new ProductDto
             {
                 RecordId = product.RecordId.ToString(),
                 ProductName = productName,
@@ -362,8 +360,6 @@ namespace Prinerio.Storefront.Connector.VELSAZO.Staging
                 SerializedListings = serializedListings,
                 CatalogId = catalogId.ToString()
             };
-
-            return productDto;
         }
 
         private List<ListingPublishStatus> CreateVariantListings(long catalogId, string language, Product product)

@@ -310,8 +310,7 @@ namespace Prinerio.Storefront.Connector.VELSAZO.Staging
             // Kit groups are named by their zero-based position, so three kit lines give the group
             // names "0", "1" and "2".
             int lineGroupNumber = 0;
-            var groups = compositionInformation.KitDefinition.KitLineDefinitions;
-            foreach (var kitLineDefinition in groups)
+            foreach (var kitLineDefinition in compositionInformation.KitDefinition.KitLineDefinitions)
             {
                 var groupRecord = new ProductKitGroup
                 {
